@@ -214,3 +214,108 @@ internal static class DeveloperBuild {
 internal class CountTable {
 	internal static Dictionary<string, int> Counts;
 }
+
+/// 명령줄 읽기 · 설정 · 기록 — 창과 새 판 받기가 함께 씁니다.
+internal static class DeveloperProgram {
+	/// 명령줄로 할 수 있는 작업
+	public static readonly string[] RunActions = { "status", "sync", "finish", "start" };
+	public static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+	public static Dictionary<string, object> Config;
+	public static string Data, RunAction, RunTool, RunFolder, QaFile, Probe;
+	public static int After;
+	private static string resultFile, installTo;
+
+	[STAThread]
+	public static int Main(string[] args) {
+		string data = null;
+		for (int index = 0; index + 1 < args.Length; index += 2) {
+			string value = args[index + 1];
+			switch (args[index]) {
+				case "--data": data = value; break;
+				case "--run": RunAction = value; break;
+				case "--tool": RunTool = value; break;
+				case "--folder": RunFolder = value; break;
+				case "--result": resultFile = value; break;
+				case "--qa": QaFile = value; break;
+				case "--probe": Probe = value; break;
+				case "--after": After = int.Parse(value); break;
+				case "--install-to": installTo = value; break;
+			}
+		}
+		Data = Path.GetFullPath(data ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AXDeveloper"));
+		Directory.CreateDirectory(Data);
+		Config = Json.Deserialize<Dictionary<string, object>>(Resource("config.json"));
+		// 창은 client.mjs를 작업실 폴더에서 돌립니다. 새 판은 실행 파일만 바꾸므로 시작할 때마다 다시 씁니다.
+		File.WriteAllText(Path.Combine(Data, "client.mjs"), Resource("client.mjs"), new UTF8Encoding(false));
+		if (After > 0) { DeveloperUpdate.WaitFor(After); }
+		if (installTo != null) { DeveloperUpdate.InstallSelf(installTo); }
+		if (RunAction != null) {
+			if (Array.IndexOf(RunActions, RunAction) < 0) {
+				Log(ActionName(RunAction, RunTool) + " · 명령줄 · 지원하지 않는 작업");
+				WriteRunResult(false, "지원하지 않는 작업입니다: " + RunAction, null, false);
+				return 1;
+			}
+			Dictionary<string, object> reply = WindowHandoff.Send(new Dictionary<string, object> { { "action", RunAction }, { "tool", RunTool }, { "folder", RunFolder == null ? "" : Path.GetFullPath(RunFolder) } });
+			if (reply != null) {
+				bool ran = Convert.ToBoolean(reply["ok"]);
+				WriteRunResult(ran, reply["error"] as string, reply["result"], true);
+				return ran ? 0 : 1;
+			}
+		} else if (QaFile == null && Probe == null && After == 0) {
+			if (WindowHandoff.Open()) { ExistingWindow.Bring(); return 0; }
+			try {
+				if (DeveloperUpdate.Start(new[] { "--data", Data, "--install-to", Path.Combine(Data, "AXDeveloper.exe") }) != null) { return 0; }
+			} catch (Exception caught) { DeveloperUpdate.Log("새 판 확인 실패 · " + caught.Message); }
+		}
+		Application.EnableVisualStyles();
+		Application.Run(new DeveloperWindow());
+		return DeveloperWindow.ExitCode;
+	}
+
+	private static string Resource(string name) {
+		using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+		using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) { return reader.ReadToEnd(); }
+	}
+
+	/// 없는 키 · null 값은 ""입니다.
+	public static string Str(Dictionary<string, object> values, string key) {
+		object value;
+		return values != null && values.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : "";
+	}
+
+	/// Windows 명령줄의 인자 하나 — 따옴표로 감싸고 안의 따옴표와 그 앞 역슬래시를 살립니다.
+	public static string Quote(string argument) {
+		StringBuilder quoted = new StringBuilder("\"");
+		int slashes = 0;
+		foreach (char letter in argument) {
+			if (letter == '\\') { slashes++; continue; }
+			// Backslashes are doubled only before a quote, which is then escaped.
+			quoted.Append('\\', letter == '"' ? slashes * 2 + 1 : slashes).Append(letter);
+			slashes = 0;
+		}
+		return quoted.Append('\\', slashes * 2).Append('"').ToString();
+	}
+
+	public static void Log(string line) {
+		try {
+			Directory.CreateDirectory(Path.Combine(Data, "logs"));
+			File.AppendAllText(Path.Combine(Data, "logs", "developer.log"), DateTime.Now.ToString("s") + " " + line + Environment.NewLine, new UTF8Encoding(false));
+		} catch { }
+	}
+
+	/// 창의 Guard가 부르는 그 작업 이름
+	public static string ActionName(string action, string tool) {
+		return action == "sync" ? "최신 작업 받기" : action == "finish" ? "개발서버에 커밋" : action == "start" ? tool + " 실행" : action == "status" ? "상태 확인" : action;
+	}
+
+	/// Windows처럼 대소문자를 가리지 않고 같은 폴더인지 봅니다.
+	public static bool SameFolder(string a, string b) {
+		return string.Equals(Path.GetFullPath(a).TrimEnd('/', '\\'), Path.GetFullPath(b).TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase);
+	}
+
+	/// 명령줄 결과 — --result 파일에, 없으면 표준 출력에 씁니다.
+	public static void WriteRunResult(bool ran, string failure, object result, bool window) {
+		string text = Json.Serialize(new { ok = ran, error = failure, result = result, window = window });
+		if (resultFile == null) { Console.WriteLine(text); } else { File.WriteAllText(resultFile, text, new UTF8Encoding(false)); }
+	}
+}

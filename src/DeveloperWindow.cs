@@ -676,7 +676,22 @@ internal sealed class DeveloperWindow : Form
         DeveloperProgram.WriteRunResult(ran, failure, result, false);
         Close();
     }
-    void SaveCapture(string file) { Directory.CreateDirectory(Path.GetDirectoryName(file)); Refresh(); using (Bitmap bitmap = new Bitmap(Width, Height)) { DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height)); bitmap.Save(file, System.Drawing.Imaging.ImageFormat.Png); } }
+    void SaveCapture(string file) { Directory.CreateDirectory(Path.GetDirectoryName(file)); Refresh(); using (Bitmap bitmap = new Bitmap(Width, Height)) { DrawToBitmap(bitmap, new Rectangle(0, 0, Width, Height)); if (Type.GetType("Mono.Runtime") != null) DrawChildren(this, bitmap, Point.Empty); bitmap.Save(file, System.Drawing.Imaging.ImageFormat.Png); } }
+    /// <summary>
+    /// Mono's DrawToBitmap paints only the control itself, so there the children are painted one
+    /// by one, bottom of the z-order first.
+    /// </summary>
+    static void DrawChildren(Control parent, Bitmap bitmap, Point at)
+    {
+        for (int index = parent.Controls.Count - 1; index >= 0; --index)
+        {
+            Control child = parent.Controls[index];
+            if (!child.Visible) continue;
+            Point place = new Point(at.X + child.Left, at.Y + child.Top);
+            child.DrawToBitmap(bitmap, new Rectangle(place, child.Size));
+            DrawChildren(child, bitmap, place);
+        }
+    }
     /// <summary>
     /// This is the scripted self-test. Steps run in order, and a screenshot is saved after each
     /// one. The first unexpected failure stops the run, saves failure.png, and sets ExitCode to 1.
