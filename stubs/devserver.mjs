@@ -31,7 +31,7 @@ if (!fs.existsSync(path.join(data, 'work.git'))) {
 const token = () => crypto.randomBytes(24).toString('hex');
 function send(response, status, body, type = 'application/json') {
 	response.writeHead(status, { 'Content-Type': type });
-	response.end(type === 'application/json' ? JSON.stringify(body) : body);
+	response.end(Buffer.isBuffer(body) ? body : JSON.stringify(body));
 }
 function body(request) {
 	return new Promise((resolve) => { const parts = []; request.on('data', (part) => parts.push(part)); request.on('end', () => resolve(Buffer.concat(parts).toString('utf8'))); });
