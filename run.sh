@@ -10,12 +10,16 @@ for package in mono-devel xvfb xauth libarchive-tools fonts-nanum ca-certificate
 done
 if ((${#need[@]})); then apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y "${need[@]}"; fi
 for library in user32 dwmapi; do [ -f stubs/lib$library.so ] || gcc -shared -fPIC -o stubs/lib$library.so stubs/win32.c; done
-# The release host's certificate for localhost, made once and trusted by this machine (and so by Mono).
-if [ ! -f stubs/localhost.crt ]; then
-	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout stubs/localhost.key -out stubs/localhost.crt 2> /dev/null
-	cp stubs/localhost.crt /usr/local/share/ca-certificates/ax-devserver-localhost.crt
+# The release host's certificate for localhost: made once for this machine, trusted by it (and so by Mono),
+# and copied into stubs/ for the stand-in server.
+store=/usr/local/share/ax-devserver
+if [ ! -f $store/localhost.crt ]; then
+	mkdir -p $store
+	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=AX devserver $(date +%s)" -addext subjectAltName=DNS:localhost -keyout $store/localhost.key -out $store/localhost.crt 2> /dev/null
+	cp $store/localhost.crt /usr/local/share/ca-certificates/ax-devserver-localhost.crt
 	update-ca-certificates > /dev/null
 fi
+cp $store/localhost.crt $store/localhost.key stubs/
 export PATH="$PWD/stubs:$PATH" LD_LIBRARY_PATH="$PWD/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 case "${1:-}" in
 	test) xvfb-run -a dotnet test tests ;;

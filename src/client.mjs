@@ -17,7 +17,7 @@ function git(args, { input, onProgress, allowFail = false } = {}) {
 	const who = request.email || 'developer';
 	return new Promise((resolve, reject) => {
 		const child = spawn('git', ['-c', 'http.extraHeader=' + auth, '-c', 'user.name=' + who, '-c', 'user.email=' + who, '-c', 'core.quotepath=false', ...args],
-			{ cwd: request.root, env: { ...process.env, GIT_TERMINAL_PROMPT: '0', LC_ALL: 'C' } });
+			{ cwd: request.root, env: { ...process.env, GIT_TERMINAL_PROMPT: '0', LC_ALL: 'C' }, stdio: [input === undefined ? 'ignore' : 'pipe', 'pipe', 'pipe'] });
 		let out = '', err = '';
 		child.stdout.on('data', (part) => { out += part; });
 		child.stderr.on('data', (part) => {
@@ -31,7 +31,7 @@ function git(args, { input, onProgress, allowFail = false } = {}) {
 			if (code !== 0 && !allowFail) reject(new Error(gitFailure(err)));
 			else resolve({ code, out, err });
 		});
-		child.stdin.end(input || '');
+		if (input !== undefined) child.stdin.end(input);
 	});
 }
 function gitFailure(err) {
