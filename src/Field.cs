@@ -22,9 +22,11 @@ internal sealed class Field : Control {
 		int left = 10 + PrefixWidth;
 		Box.SetBounds(left, (Height - Box.Height) / 2, Math.Max(0, Width - left - 10), Box.Height);
 	}
+	/// 테두리 안 어디를 눌러도 입력 칸으로 갑니다.
+	protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); Box.Focus(); }
 	protected override void OnPaint(PaintEventArgs e) {
 		e.Graphics.Clear(BackColor);
-		using (Pen pen = new Pen(Box.Focused ? Theme.LineStrong : Theme.Line)) { e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1); }
+		using (Pen pen = new Pen(Theme.Line)) { e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1); }
 		if (prefix.Length > 0) { TextRenderer.DrawText(e.Graphics, prefix, Theme.Small, new Rectangle(10, 0, PrefixWidth, Height), Theme.Faint, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter); }
 	}
 }
