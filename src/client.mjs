@@ -74,6 +74,8 @@ async function refuseUncommitted(what) {
 }
 /** 서버에서 아직 받지 않은 커밋 수 */
 const behind = async (head) => (await has(SERVER) ? await count(SERVER, ...(head ? ['^HEAD'] : [])) : 0);
+/** 내 작업과 서버가 갈라진 커밋 — 없으면(받은 적이 없거나 서버가 비었으면) 빈 트리 */
+const mergeBase = async () => (await git(['merge-base', 'HEAD', SERVER], { allowFail: true })).out.trim() || EMPTY_TREE;
 /** base와 작업 트리가 다른 파일들 — 커밋한 것과 안 한 것 모두 */
 async function changedFiles(base) {
 	const files = [];
@@ -107,7 +109,7 @@ const actions = {
 		await prepare();
 		await fetch(false);
 		const head = await has('HEAD'), server = await has(SERVER);
-		const files = await changedFiles(server ? SERVER : EMPTY_TREE);
+		const files = await changedFiles(await mergeBase());
 		const result = {
 			local: '내 폴더 · ' + (head ? await describe('HEAD', false) : '아직 받은 작업이 없습니다'),
 			server: '개발서버 · ' + (server ? await describe(SERVER, true) : '아직 올라온 작업이 없습니다'),
@@ -123,9 +125,7 @@ const actions = {
 		await fetch(true);
 		const head = await has('HEAD'), commits = await behind(head);
 		if (commits === 0) return { message: '받을 작업이 없습니다. 이미 최신입니다.' };
-		// Counts what the server changed since the common commit; without one (the first time), all of its files.
-		const base = (await git(['merge-base', 'HEAD', SERVER], { allowFail: true })).out.trim() || EMPTY_TREE;
-		const files = lines((await git(['diff', '--name-only', '-z', base, SERVER])).out).length;
+		const files = lines((await git(['diff', '--name-only', '-z', await mergeBase(), SERVER])).out).length;
 		progress(-1, '받은 작업을 합치는 중');
 		const merged = await git(['merge', '--no-edit', '--allow-unrelated-histories', SERVER], { allowFail: true });
 		if (merged.code !== 0) {

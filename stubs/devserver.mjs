@@ -6,7 +6,7 @@
 //   all on http://localhost:8780;
 // - the release host: static files from the folder given with --releases, on https://localhost:8781
 //   with localhost.crt and localhost.key beside this file (made by the README's commands).
-// Tokens are random and live until the server stops. Usage: node devserver.mjs [--data DIR] [--releases DIR]
+// Tokens are random; an idToken lives until the server stops, a refresh token in the data folder. Usage: node devserver.mjs [--data DIR] [--releases DIR]
 import http from 'node:http';
 import https from 'node:https';
 import fs from 'node:fs';
@@ -20,7 +20,9 @@ const option = (name, fallback) => { const at = process.argv.indexOf(name); retu
 const data = option('--data', path.join(os.tmpdir(), 'ax-devserver'));
 const releases = option('--releases', path.join(data, 'releases'));
 const accounts = JSON.parse(fs.readFileSync(path.join(here, 'accounts.json'), 'utf8'));
-const refreshTokens = new Map(), idTokens = new Map();
+// Refresh tokens are kept in the data folder, so a saved sign-in outlives a restart of this server.
+const saved = path.join(data, 'refresh-tokens.json');
+const refreshTokens = new Map(fs.existsSync(saved) ? Object.entries(JSON.parse(fs.readFileSync(saved, 'utf8'))) : []), idTokens = new Map();
 
 fs.mkdirSync(releases, { recursive: true });
 if (!fs.existsSync(path.join(data, 'work.git'))) {
@@ -53,6 +55,7 @@ async function signIn(request, response) {
 	if (!user) return send(response, 400, { error: { message: 'INVALID_LOGIN_CREDENTIALS' } });
 	const refresh = token();
 	refreshTokens.set(refresh, user.email);
+	fs.writeFileSync(saved, JSON.stringify(Object.fromEntries(refreshTokens)));
 	send(response, 200, { idToken: issue(user.email), refreshToken: refresh, email: user.email });
 }
 

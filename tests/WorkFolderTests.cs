@@ -42,6 +42,7 @@ public class WorkFolderTests {
 				new { operation = "write", file = "b.txt", text = "two" },
 				new { operation = "sync", expectError = "커밋하지 않은 파일이 1개 있어 받지 않았습니다" },
 				new { operation = "commit", summary = "add b" },
+				new { operation = "expect-lists", pendingTitle = "올릴 파일 1개", pendingFile = "b.txt", incomingFile = "a.txt" },
 				new { operation = "finish", expectError = "받을 작업 1건이 있어 올리지 않았습니다" }));
 			Assert.False(File.Exists(Path.Combine(work, "a.txt")));
 		}
