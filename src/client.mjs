@@ -72,15 +72,21 @@ async function refuseUncommitted(what) {
 	const dirty = await uncommitted();
 	if (dirty > 0) throw new Error('커밋하지 않은 파일이 ' + dirty + '개 있어 ' + what + ' 않았습니다. 먼저 커밋한 뒤 다시 하세요.');
 }
+/** git의 --name-status -z 출력을 [{name, kind, at}]로 — at은 when(name)입니다. */
+async function named(args, when) {
+	const pairs = lines((await git(args)).out), files = [];
+	for (let index = 0; index + 1 < pairs.length; index += 2) files.push({ name: pairs[index + 1], kind: kind(pairs[index][0]), at: when(pairs[index + 1]) });
+	return files;
+}
+/** 내 커밋 중 서버에 없는 수 */
+const ahead = (server) => count('HEAD', ...(server ? ['^' + SERVER] : []));
 /** 서버에서 아직 받지 않은 커밋 수 */
 const behind = async (head) => (await has(SERVER) ? await count(SERVER, ...(head ? ['^HEAD'] : [])) : 0);
 /** 내 작업과 서버가 갈라진 커밋 — 없으면(받은 적이 없거나 서버가 비었으면) 빈 트리 */
 const mergeBase = async () => (await git(['merge-base', 'HEAD', SERVER], { allowFail: true })).out.trim() || EMPTY_TREE;
 /** base와 작업 트리가 다른 파일들 — 커밋한 것과 안 한 것 모두 */
 async function changedFiles(base) {
-	const files = [];
-	const diff = lines((await git(['diff', '--name-status', '--no-renames', '-z', base])).out);
-	for (let index = 0; index + 1 < diff.length; index += 2) files.push({ name: diff[index + 1], kind: kind(diff[index][0]), at: saved(diff[index + 1]) });
+	const files = await named(['diff', '--name-status', '--no-renames', '-z', base], saved);
 	for (const name of lines((await git(['ls-files', '--others', '--exclude-standard', '-z'])).out)) files.push({ name, kind: 'added', at: saved(name) });
 	return files;
 }
@@ -92,9 +98,7 @@ async function incoming(head) {
 	for (const record of log.split('\x1e').map((item) => item.trim()).filter(Boolean)) {
 		const [sha, email, time, validation] = record.split('\x1f');
 		const when = at(new Date(Number(time) * 1000));
-		const diff = lines((await git(['diff-tree', '-r', '-z', '--no-commit-id', '--no-renames', '--name-status', '--root', sha])).out);
-		const files = [];
-		for (let index = 0; index + 1 < diff.length; index += 2) files.push({ name: diff[index + 1], kind: kind(diff[index][0]), at: when });
+		const files = await named(['diff-tree', '-r', '-z', '--no-commit-id', '--no-renames', '--name-status', '--root', sha], () => when);
 		changes.push({ email, at: when, fileCount: files.length, files, validation: (validation || '').trim() });
 	}
 	return { count: changes.length, at: changes.length ? changes[0].at : '', email: changes.length ? changes[0].email : '', changes };
@@ -115,7 +119,7 @@ const actions = {
 			server: '개발서버 · ' + (server ? await describe(SERVER, true) : '아직 올라온 작업이 없습니다'),
 			changed: files.length, files, incoming: await incoming(head),
 		};
-		if (head) result.pending = { commits: await count('HEAD', ...(server ? ['^' + SERVER] : [])), files: await uncommitted() };
+		if (head) result.pending = { commits: await ahead(server), files: await uncommitted() };
 		result.message = '상태를 읽었습니다.';
 		return result;
 	},
@@ -141,7 +145,7 @@ const actions = {
 		const head = await has('HEAD'), server = await has(SERVER);
 		const waiting = await behind(head);
 		if (waiting > 0) throw new Error('개발서버에 받을 작업 ' + waiting + '건이 있어 올리지 않았습니다. 먼저 [최신 작업 받기] 로 받은 뒤 올리세요.');
-		const commits = head ? await count('HEAD', ...(server ? ['^' + SERVER] : [])) : 0;
+		const commits = head ? await ahead(server) : 0;
 		if (commits === 0) return { message: '올릴 커밋이 없습니다. 서버와 같습니다.', commits, files: 0 };
 		const files = lines((await git(server ? ['diff', '--name-only', '-z', SERVER, 'HEAD'] : ['ls-tree', '-r', '--name-only', '-z', 'HEAD'])).out).length;
 		await git(['push', '--progress', 'dev', 'HEAD:refs/heads/main'], { onProgress: (percent) => progress(percent, '개발서버에 올리는 중') });
