@@ -81,7 +81,7 @@ async function named(args, when) {
 /** 내 커밋 중 서버에 없는 수 */
 const ahead = (server) => count('HEAD', ...(server ? ['^' + SERVER] : []));
 /** 서버에서 아직 받지 않은 커밋 수 */
-const behind = async (head) => (await has(SERVER) ? await count(SERVER, ...(head ? ['^HEAD'] : [])) : 0);
+const behind = async (head, server) => (server ? await count(SERVER, ...(head ? ['^HEAD'] : [])) : 0);
 /** 내 작업과 서버가 갈라진 커밋 — 없으면(받은 적이 없거나 서버가 비었으면) 빈 트리 */
 const mergeBase = async () => (await git(['merge-base', 'HEAD', SERVER], { allowFail: true })).out.trim() || EMPTY_TREE;
 /** base와 작업 트리가 다른 파일들 — 커밋한 것과 안 한 것 모두 */
@@ -91,8 +91,8 @@ async function changedFiles(base) {
 	return files;
 }
 /** 서버의 받지 않은 커밋들, 최신 먼저 */
-async function incoming(head) {
-	if (!(await has(SERVER))) return { count: 0, at: '', email: '', changes: [] };
+async function incoming(head, server) {
+	if (!server) return { count: 0, at: '', email: '', changes: [] };
 	const log = (await git(['log', '--format=%H%x1f%ae%x1f%ct%x1f%(trailers:key=Validation,valueonly,separator=%x2C )%x1e', SERVER, ...(head ? ['^HEAD'] : [])])).out;
 	const changes = [];
 	for (const record of log.split('\x1e').map((item) => item.trim()).filter(Boolean)) {
@@ -117,7 +117,7 @@ const actions = {
 		const result = {
 			local: '내 폴더 · ' + (head ? await describe('HEAD', false) : '아직 받은 작업이 없습니다'),
 			server: '개발서버 · ' + (server ? await describe(SERVER, true) : '아직 올라온 작업이 없습니다'),
-			changed: files.length, files, incoming: await incoming(head),
+			changed: files.length, files, incoming: await incoming(head, server),
 		};
 		if (head) result.pending = { commits: await ahead(server), files: await uncommitted() };
 		result.message = '상태를 읽었습니다.';
@@ -127,7 +127,7 @@ const actions = {
 		await prepare();
 		await refuseUncommitted('받지');
 		await fetch(true);
-		const head = await has('HEAD'), commits = await behind(head);
+		const head = await has('HEAD'), commits = await behind(head, await has(SERVER));
 		if (commits === 0) return { message: '받을 작업이 없습니다. 이미 최신입니다.' };
 		const files = lines((await git(['diff', '--name-only', '-z', await mergeBase(), SERVER])).out).length;
 		progress(-1, '받은 작업을 합치는 중');
@@ -143,7 +143,7 @@ const actions = {
 		await refuseUncommitted('올리지');
 		await fetch(true);
 		const head = await has('HEAD'), server = await has(SERVER);
-		const waiting = await behind(head);
+		const waiting = await behind(head, server);
 		if (waiting > 0) throw new Error('개발서버에 받을 작업 ' + waiting + '건이 있어 올리지 않았습니다. 먼저 [최신 작업 받기] 로 받은 뒤 올리세요.');
 		const commits = head ? await ahead(server) : 0;
 		if (commits === 0) return { message: '올릴 커밋이 없습니다. 서버와 같습니다.', commits, files: 0 };
