@@ -371,6 +371,7 @@ internal sealed class DeveloperWindow : Form
     async Task<bool> Restore()
     {
         // 이 앱 자기 몫을 먼저 보고, 없으면 TradingLife 개발 작업실의 로그인을 함께 씁니다.
+        Exception failure = null;
         foreach (string[] source in new[] { new[] { SessionFile, "AXDeveloper" }, new[] { TlSessionFile, "TradingLifeDeveloper" } })
             if (File.Exists(source[0]))
                 try
@@ -380,10 +381,12 @@ internal sealed class DeveloperWindow : Form
                     if (source[1] == "TradingLifeDeveloper") status.Text = "TradingLife 개발 작업실의 로그인을 이어받았습니다.";
                     return true;
                 }
-                catch { idToken = refreshToken = null; }
-        // Reached only when neither source worked. Only this app's own session file is deleted
-        // here, so a stale file does not get retried on every start. The TradingLife file is never
-        // touched.
+                catch (Exception caught) { idToken = refreshToken = null; failure = caught; }
+        // Reached only when neither source worked. When the server could not be reached or did not
+        // answer, the saved file is kept and the cause is thrown to the caller. Otherwise only this
+        // app's own session file is deleted here, so a stale file does not get retried on every
+        // start. The TradingLife file is never touched.
+        if (failure is HttpRequestException || failure is TaskCanceledException) throw failure;
         if (File.Exists(SessionFile)) { File.Delete(SessionFile); status.Text = "다시 로그인해 주세요."; }
         return false;
     }

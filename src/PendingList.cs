@@ -213,6 +213,8 @@ internal sealed class PendingList : Control {
 		if (e.Y >= thumb.Top && e.Y < thumb.Bottom) { dragFrom = e.Y; dragOffset = offset; Capture = true; Invalidate(); }
 		else { ScrollTo(offset + (e.Y < thumb.Top ? -Fit : Fit)); }
 	}
+	/// 칸이 커져 더 많은 줄이 들어가면 위치를 목록 길이에 맞춥니다.
+	protected override void OnResize(EventArgs e) { base.OnResize(e); ScrollTo(offset); }
 	protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); if (dragFrom >= 0) { dragFrom = -1; Capture = false; Invalidate(); } }
 	/// <summary>
 	/// Each wheel event moves three rows in its direction, whatever the size of Delta.

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class WorkFolderTests {
@@ -60,6 +63,23 @@ public class WorkFolderTests {
 			string ran = Path.Combine(work, "AXE", "ran.txt");
 			for (int wait = 0; wait < 40 && !File.Exists(ran); wait++) { Thread.Sleep(250); }
 			Assert.True(File.Exists(ran));
+		}
+	}
+
+	/// 목록 끝까지 내린 뒤 칸을 키우면 첫 줄(묶음 제목줄)부터 다시 보입니다.
+	[Fact]
+	public void AnEnlargedListShowsItsFirstRowsAgain() {
+		List<PendingList.Item> items = new List<PendingList.Item> { new PendingList.Item { Group = true, Path = "dev1@ax.test" } };
+		for (int index = 1; index < 20; index++) { items.Add(new PendingList.Item { Path = "f" + index + ".txt" }); }
+		using (PendingList list = new PendingList("없음") { Size = new Size(400, 146) }) {
+			list.SetItems(items);
+			MethodInfo wheel = typeof(Control).GetMethod("OnMouseWheel", BindingFlags.NonPublic | BindingFlags.Instance);
+			for (int turn = 0; turn < 10; turn++) { wheel.Invoke(list, new object[] { new MouseEventArgs(MouseButtons.None, 0, 10, 60, -120) }); }
+			list.Height = 2 + 24 + 20 * 24;
+			using (Bitmap bitmap = new Bitmap(list.Width, list.Height)) {
+				list.DrawToBitmap(bitmap, new Rectangle(Point.Empty, list.Size));
+				Assert.Equal(Color.FromArgb(35, 35, 35).ToArgb(), bitmap.GetPixel(list.Width - 4, 1 + 24 + 2).ToArgb());
+			}
 		}
 	}
 }
