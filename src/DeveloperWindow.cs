@@ -106,7 +106,7 @@ internal sealed class DeveloperWindow : Form
             string tool = Tools[index][0];
             Button button = Button(work, tool + " " + Tools[index][1], async (s, e) =>
             {
-                Exception error = await Guard(tool + " 실행", async () => { qaTool = tool; await Action("start"); });
+                await Guard(tool + " 실행", async () => { qaTool = tool; await Action("start"); });
             });
             button.Font = Theme.Small;
             toolButtons.Add(button);
@@ -116,7 +116,7 @@ internal sealed class DeveloperWindow : Form
         incomingNote = Caption(work, "다른 개발자가 서버에 올린 것", Theme.Small, Theme.Faint);
         receiveButton = Button(work, "최신 작업 받기", async (s, e) =>
         {
-            Exception error = await Guard("최신 작업 받기", Sync);
+            await Guard("최신 작업 받기", Sync);
         });
         receiveButton.Font = Theme.Small;
         incomingList = new PendingList("받을 파일 없음 · 서버와 같습니다"); Add(work, incomingList);
@@ -125,7 +125,7 @@ internal sealed class DeveloperWindow : Form
         pendingNote = Caption(work, "커밋한 것만 올립니다", Theme.Small, Theme.Faint);
         finishButton = Button(work, "개발서버에 커밋", async (s, e) =>
         {
-            Exception error = await Guard("개발서버에 커밋", Finish);
+            await Guard("개발서버에 커밋", Finish);
         });
         finishButton.Font = Theme.Small;
         pendingList = new PendingList("올릴 파일 없음 · 서버와 같습니다"); Add(work, pendingList);
@@ -449,12 +449,11 @@ internal sealed class DeveloperWindow : Form
         // that looks verified.
         string stage = folder + "-" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(stage);
-        string zipPath = zip, stagePath = stage;
         // This uses the tar.exe shipped in the Windows system folder to unpack the zip. Standard
         // error is read before WaitForExit so a full pipe cannot stall the process.
-        await Task.Run(delegate { using (Process unzip = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "tar.exe"), "-xf " + DeveloperProgram.Quote(zipPath) + " -C " + DeveloperProgram.Quote(stagePath)) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true })) { string error = unzip.StandardError.ReadToEnd(); unzip.WaitForExit(); if (unzip.ExitCode != 0) throw new InvalidOperationException("개발 도구 압축 풀기에 실패했습니다. " + error); } });
-        if (!File.Exists(Path.Combine(stagePath, DeveloperProgram.Str(node, "exe")))) throw new InvalidOperationException("개발 도구 파일을 찾을 수 없습니다.");
-        File.WriteAllText(Path.Combine(stagePath, ".verified"), sha);
+        await Task.Run(delegate { using (Process unzip = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "tar.exe"), "-xf " + DeveloperProgram.Quote(zip) + " -C " + DeveloperProgram.Quote(stage)) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true })) { string error = unzip.StandardError.ReadToEnd(); unzip.WaitForExit(); if (unzip.ExitCode != 0) throw new InvalidOperationException("개발 도구 압축 풀기에 실패했습니다. " + error); } });
+        if (!File.Exists(Path.Combine(stage, DeveloperProgram.Str(node, "exe")))) throw new InvalidOperationException("개발 도구 파일을 찾을 수 없습니다.");
+        File.WriteAllText(Path.Combine(stage, ".verified"), sha);
         if (Directory.Exists(folder)) Directory.Delete(folder, true);
         Directory.Move(stage, folder);
         return exe;
@@ -669,7 +668,7 @@ internal sealed class DeveloperWindow : Form
             bool signedIn = false;
             try { signedIn = await Restore(); }
             catch (Exception caught) { failure = caught.Message; }
-            if (!signedIn) throw new InvalidOperationException((failure ?? "저장된 로그인이 없습니다. 개발 작업실 창에서 한 번 로그인하세요."));
+            if (!signedIn) throw new InvalidOperationException(failure ?? "저장된 로그인이 없습니다. 개발 작업실 창에서 한 번 로그인하세요.");
             qaTool = DeveloperProgram.RunTool;
             result = await Action(DeveloperProgram.RunAction);
             ran = true; failure = null;
@@ -760,7 +759,7 @@ internal sealed class DeveloperWindow : Form
                 else if (operation == "cli")
                 {
                     string run = DeveloperProgram.Str(step, "run");
-                    string output = System.IO.Path.Combine(outputFolder, "cli-" + (reports.Count).ToString("00") + "-" + run + ".json");
+                    string output = Path.Combine(outputFolder, "cli-" + reports.Count.ToString("00") + "-" + run + ".json");
                     string expectedError = DeveloperProgram.Str(step, "expectError");
                     bool wasBusy = step.ContainsKey("busy");
                     if (wasBusy) { busy = true; working = DeveloperProgram.Str(step, "busy"); }
