@@ -147,11 +147,11 @@ internal static class DeveloperUpdate {
 		string current = DeveloperProgram.Str(DeveloperProgram.Config, "version");
 		// An empty release URL means no update check is made.
 		if (url.Length == 0) { return null; }
-		string meta, offered;
+		string meta;
 		using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(6) })
 			meta = client.GetStringAsync(Safe(url).AbsoluteUri + "?v=" + DateTime.UtcNow.Ticks).GetAwaiter().GetResult();
 		Dictionary<string, object> data = DeveloperProgram.Json.Deserialize<Dictionary<string, object>>(meta);
-		offered = DeveloperProgram.Str(data, "version");
+		string offered = DeveloperProgram.Str(data, "version");
 		string hash = DeveloperProgram.Str(data, "sha256").ToLowerInvariant();
 		if (DeveloperProgram.Str(data, "ready") != "True" || !Newer(offered, current)) { return null; }
 		// A missing "bytes" value becomes 0 and is rejected on the next line.

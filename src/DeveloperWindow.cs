@@ -371,6 +371,10 @@ internal sealed class DeveloperWindow : Form
     async Task<bool> Restore()
     {
         // 이 앱 자기 몫을 먼저 보고, 없으면 TradingLife 개발 작업실의 로그인을 함께 씁니다.
+        // Restore tries this app's own saved session first, then the one saved by TradingLife's
+        // developer workroom. Each source is unprotected with its own entropy string, so a file
+        // written under one name cannot be read under the other. A source that fails to decrypt or
+        // refresh clears both tokens and falls through to the next one.
         Exception failure = null;
         foreach (string[] source in new[] { new[] { SessionFile, "AXDeveloper" }, new[] { TlSessionFile, "TradingLifeDeveloper" } })
             if (File.Exists(source[0]))
@@ -397,10 +401,6 @@ internal sealed class DeveloperWindow : Form
         password.Text = "";
         ShowWork(false);
         detail.Text = "이메일과 설정한 비밀번호로 로그인하세요.";
-        // Restore tries this app's own saved session first, then the one saved by TradingLife's
-        // developer workroom. Each source is unprotected with its own entropy string, so a file
-        // written under one name cannot be read under the other. A source that fails to decrypt or
-        // refresh clears both tokens and falls through to the next one.
         status.Text = "로그아웃되었습니다.";
     }
     /// <summary>
